@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace SyvaRex
+{
+  public partial class App : Application
+  {
+  }
+}
