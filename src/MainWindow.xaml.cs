@@ -68,7 +68,15 @@ namespace SyvaRex
         {
             _timer.Stop();
             _timer = null;
-            TerminateADM2();
+            try
+            {
+                TerminateADM2();
+            }
+            //例外：サンプリング中のエラーや切断．閉じるときは表示しない
+            catch
+            {
+                _adm24 = null;
+            }
        }
 
         private void sld_MouseWheel(object sender, MouseWheelEventArgs e)

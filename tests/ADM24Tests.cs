@@ -143,6 +143,16 @@ public class ADM24Tests
     }
 
     [Fact]
+    public void A_driver_error_while_sampling_reaches_Stop()
+    {
+        Scope scope = new Scope();
+        scope.Start(new OscilloscopeSettings() { Trigger = Code(1.0) });   // never triggers
+        ADM24Driver.Close("0100");   // the device is lost: Smpl_Status fails
+        Assert.Null(scope.Wave(200));
+        Assert.Throws<IOException>(() => scope.Adm.Stop());
+    }
+
+    [Fact]
     public void A_device_that_is_not_connected_fails_to_open_and_closes_with_an_error()
     {
         ADM24 adm = new ADM24();

@@ -13,6 +13,7 @@ namespace SyvaRex {
         CancellationTokenSource _cts;
         int[] _readBuff;
         bool _requestToReloadSettings;
+        Exception _samplingError;
         const int BUFF_SIZE = 1 << 25;
         #endregion
 
@@ -137,24 +138,33 @@ namespace SyvaRex {
                     _running = false;
                     WaveArrived.Invoke(this);
                 }
-                catch {
+                catch (OperationCanceledException) {
+                    _running = false;
+                }
+                catch (Exception e) {
+                    _samplingError = e;
                     _running = false;
                 }
             });
         }
 
         // サンプリング中止
+        // サンプリング中に起きた例外はここで投げる
         public void Stop() {
             if (_cts != null)
                 _cts.Cancel();
             while (_running) {
                 Thread.Sleep(33);
             }
+            Exception samplingError = _samplingError;
+            _samplingError = null;
             try {
                 ADM24Driver.Smpl_Stop(_sn);
             }
             catch (System.IO.IOException) { }
             catch (ArgumentException) { }
+            if (samplingError != null)
+                throw samplingError;
         }
         #endregion
 
