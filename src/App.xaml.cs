@@ -2,6 +2,9 @@ using System.Windows;
 
 namespace SyvaRex
 {
+  /// <summary>
+  /// App.xaml の相互作用ロジック
+  /// </summary>
   public partial class App : Application
   {
   }
