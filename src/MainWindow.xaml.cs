@@ -207,7 +207,7 @@ namespace SyvaRex
             		Ch1InputChange();
             		Ch2InputChange();
             	
-                	_adm24.Settings = _oscSettings.CreateADMHSettings((int)gridImgScreen.ActualWidth, _oscScreen.TimePerPixel);
+                	_adm24.Settings = _oscSettings.CreateADM24Settings((int)gridImgScreen.ActualWidth, _oscScreen.TimePerPixel);
             		_adm24.WaveArrived += new ADM24.WaveArrivedEventhandler(ADM2WaveArrived);
                		
                 	_adm24.Start();
@@ -298,7 +298,7 @@ namespace SyvaRex
                     TerminateADM2();
                 else
                 {
-                    _adm24.Settings = _oscSettings.CreateADMHSettings(_oscScreen.ScreenWidth, _oscScreen.TimePerPixel);
+                    _adm24.Settings = _oscSettings.CreateADM24Settings(_oscScreen.ScreenWidth, _oscScreen.TimePerPixel);
                     _adm24.Start();
                 }
             }));

@@ -33,7 +33,7 @@ namespace SyvaRex
             HorizontalOffset = 0;
         }
 
-        public ADM24Settings CreateADMHSettings(int imageWidth, double timePerPixel)
+        public ADM24Settings CreateADM24Settings(int imageWidth, double timePerPixel)
         {
             ADM24Settings setting = new ADM24Settings();
             setting.ClockSource = ClockSource.Int200k;

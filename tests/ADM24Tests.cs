@@ -33,7 +33,7 @@ public class ADM24Tests
 
         public void Start(OscilloscopeSettings osc)
         {
-            Adm.Settings = osc.CreateADMHSettings(Width, TimePerPixel);
+            Adm.Settings = osc.CreateADM24Settings(Width, TimePerPixel);
             Adm.Start();
         }
 
