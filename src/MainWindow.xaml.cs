@@ -88,12 +88,12 @@ namespace SyvaRex
             if (e.Delta > 0)
             {
                 if (slider.Value + delta <= slider.Maximum)
-                    ((Slider)sender).Value += delta;
+                    slider.Value += delta;
             }
             else if (e.Delta < 0)
             {
                 if (slider.Value - delta >= slider.Minimum)
-                    ((Slider)sender).Value -= delta;
+                    slider.Value -= delta;
             }
         }
 
