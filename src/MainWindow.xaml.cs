@@ -334,7 +334,7 @@ namespace SyvaRex
             byte pga_x10 = (byte)(chkCh1ATTN.IsChecked.Value ? 1 : 0);
             byte inmod_ac = (byte)(chkCh1ACIN.IsChecked.Value ? 1 : 0);
             byte gainSel = (byte)(selCh1GAIN0.IsChecked.Value ? 0 : (selCh1GAIN1.IsChecked.Value ? 1 : 2));
-            _adm24.Ad_Input_set(0, pga_x10, inmod_ac, gainSel);
+            _adm24.Ad_Input_set((byte)Channel.CH1, pga_x10, inmod_ac, gainSel);
         }
 
         private void Ch2InputChange()
@@ -342,7 +342,7 @@ namespace SyvaRex
             byte pga_x10 = (byte)(chkCh2ATTN.IsChecked.Value ? 1 : 0);
             byte inmod_ac = (byte)(chkCh2ACIN.IsChecked.Value ? 1 : 0);
             byte gainSel = (byte)(selCh2GAIN0.IsChecked.Value ? 0 : (selCh2GAIN1.IsChecked.Value ? 1 : 2));
-            _adm24.Ad_Input_set(1, pga_x10, inmod_ac, gainSel);
+            _adm24.Ad_Input_set((byte)Channel.CH2, pga_x10, inmod_ac, gainSel);
         }
 
         private void hCh1InputChange(object sender, RoutedEventArgs e)

@@ -107,11 +107,11 @@ namespace SyvaRex {
                         readBuffLen = BUFF_SIZE;
                         byte status; uint dataLength;
                         #region CH1
-                        ADM24Driver.Smpl_Status(_sn, 0, out status, out dataLength);
+                        ADM24Driver.Smpl_Status(_sn, (byte)Channel.CH1, out status, out dataLength);
                         if (status >= 3) {
                             if (dataLength < BUFF_SIZE)
                                 readBuffLen = dataLength;
-                            ADM24Driver.Smpl_Data(_sn, 0, _readBuff, ref readBuffLen);
+                            ADM24Driver.Smpl_Data(_sn, (byte)Channel.CH1, _readBuff, ref readBuffLen);
                             if (readBuffLen > 0)
                                 lock (_ch1Buff) {
                                     for (int i = 0; i < readBuffLen; i++)
@@ -122,11 +122,11 @@ namespace SyvaRex {
 
                         readBuffLen = BUFF_SIZE;
                         #region CH2
-                        ADM24Driver.Smpl_Status(_sn, 1, out status, out dataLength);
+                        ADM24Driver.Smpl_Status(_sn, (byte)Channel.CH2, out status, out dataLength);
                         if (status >= 3) {
                             if (dataLength < BUFF_SIZE)
                                 readBuffLen = dataLength;
-                            ADM24Driver.Smpl_Data(_sn, 1, _readBuff, ref readBuffLen);
+                            ADM24Driver.Smpl_Data(_sn, (byte)Channel.CH2, _readBuff, ref readBuffLen);
                             if (readBuffLen > 0)
                                 lock (_ch2Buff) {
                                     for (int i = 0; i < readBuffLen; i++)
