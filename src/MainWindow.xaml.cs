@@ -196,7 +196,7 @@ namespace SyvaRex
                     _oscScreen.DrawGrid();
                     _oscScreen.Unlock();
 
-                    _singleMode = ((Button)sender == btnSingle); //btnSingleならtrue，btnStartならfalse
+                    _singleMode = (sender == btnSingle); //btnSingleならtrue，btnStartならfalse
 
                     _adm24 = new ADM24();
                 
